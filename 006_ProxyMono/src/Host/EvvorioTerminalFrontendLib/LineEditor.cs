@@ -14,8 +14,8 @@ namespace Proxy.Mono.Host.EvvorioTerminalFrontendLib
         private (int Line, int Column) BeginningOfTheLinePos { get; set; } = WrongCursorPosition;
 
         public LineEditor(ITerminalServices termSrv,
-                          bool isPasswordInput,
-                          LineHistory history)
+                          bool isPasswordInput = false,
+                          LineHistory? history = null)
         {
             TermSrv = termSrv;
             IsPasswordInput = isPasswordInput;
@@ -24,7 +24,7 @@ namespace Proxy.Mono.Host.EvvorioTerminalFrontendLib
 
         public async Task<string> GetLine()
         {
-            await TermSrv.WriteOutput(VT100.REQUEST_CURSOR_POSITION);
+            await TermSrv.WriteOutput(VT100.DEVICE_STATUS_REPORT);
             while (true)
             {
                 var c = await TermSrv.GetChar();
@@ -132,29 +132,29 @@ namespace Proxy.Mono.Host.EvvorioTerminalFrontendLib
                         if (LineCursorPosition < CommandLine.Length)
                         {
                             SetCommandLineAndAdjust(CommandLine.Substring(0, LineCursorPosition) + CommandLine.Substring(LineCursorPosition + 1));
-                            var str = $"{VT100.HIDE_CURSOR}{VT100.CURSOR_POS(BeginningOfTheLinePosAdjusted)}{CommandOrPasswordLine} {VT100.CURSOR_POS(LineCursorPositionOnTerminal)}{VT100.SHOW_CURSOR}";
+                            var str = $"{VT100.CURSOR_HIDE}{VT100.CURSOR_POS(BeginningOfTheLinePosAdjusted)}{CommandOrPasswordLine} {VT100.CURSOR_POS(LineCursorPositionOnTerminal)}{VT100.CURSOR_SHOW}";
                             return new Result(Result.ResultType.SendToTerminal, str);
                         }
                     }
                     else if (History != null
                           && (CsiCommand.CursorUpPattern.Matches(cmd) || CsiCommand.CursorDownPattern.Matches(cmd)))
                     {
-                        var stringToSend = VT100.HIDE_CURSOR
+                        var stringToSend = VT100.CURSOR_HIDE
                                          + VT100.CURSOR_POS(BeginningOfTheLinePosAdjusted)
                                          + new string(' ', CommandLine.Length)
                                          + VT100.CURSOR_POS(BeginningOfTheLinePosAdjusted);
                         SetCommandLineAndAdjust(CsiCommand.CursorUpPattern.Matches(cmd) ? History.GetPreviousLine() : History.GetNextLine());
                         LineCursorPosition = CommandLine.Length;
-                        stringToSend += CommandOrPasswordLine + VT100.CURSOR_POS(LineCursorPositionOnTerminal) + VT100.SHOW_CURSOR;
+                        stringToSend += CommandOrPasswordLine + VT100.CURSOR_POS(LineCursorPositionOnTerminal) + VT100.CURSOR_SHOW;
                         return new Result(Result.ResultType.SendToTerminal, stringToSend);
                     }
                     if (CsiCommand.ClearWholeLine.Matches(cmd))
                     {
-                        var stringToSend = VT100.HIDE_CURSOR
+                        var stringToSend = VT100.CURSOR_HIDE
                                          + VT100.CURSOR_POS(BeginningOfTheLinePosAdjusted)
                                          + new string(' ', CommandLine.Length)
                                          + VT100.CURSOR_POS(BeginningOfTheLinePosAdjusted)
-                                         + VT100.SHOW_CURSOR;
+                                         + VT100.CURSOR_SHOW;
                         SetCommandLineAndAdjust("");
                         LineCursorPosition = 0;
                         return new Result(Result.ResultType.SendToTerminal, stringToSend);
@@ -189,11 +189,11 @@ namespace Proxy.Mono.Host.EvvorioTerminalFrontendLib
                     {
                         SetCommandLineAndAdjust(CommandLine.Substring(0, LineCursorPosition - 1) + CommandLine.Substring(LineCursorPosition));
                         LineCursorPosition--;
-                        var str = VT100.HIDE_CURSOR
+                        var str = VT100.CURSOR_HIDE
                                 + VT100.CURSOR_POS(BeginningOfTheLinePosAdjusted)
                                 + CommandOrPasswordLine + " "
                                 + VT100.CURSOR_POS(LineCursorPositionOnTerminal)
-                                + VT100.SHOW_CURSOR;
+                                + VT100.CURSOR_SHOW;
                         return new Result(Result.ResultType.SendToTerminal, str);
                     }
                     break;
@@ -205,12 +205,12 @@ namespace Proxy.Mono.Host.EvvorioTerminalFrontendLib
                     {
                         var shiftCount = SetCommandLineAndAdjust(CommandLine.Substring(0, LineCursorPosition) + ch + CommandLine.Substring(LineCursorPosition));
                         LineCursorPosition++;
-                        var str = VT100.HIDE_CURSOR
+                        var str = VT100.CURSOR_HIDE
                                 + string.Concat(Enumerable.Repeat(VT100.MOVE_ONE_LINE_DOWN, shiftCount))
                                 + VT100.CURSOR_POS(BeginningOfTheLinePosAdjusted)
                                 + CommandOrPasswordLine
                                 + VT100.CURSOR_POS(LineCursorPositionOnTerminal)
-                                + VT100.SHOW_CURSOR;
+                                + VT100.CURSOR_SHOW;
                         return new Result(Result.ResultType.SendToTerminal, str);
                     }
             }

@@ -30,7 +30,10 @@ namespace Proxy.Mono.Host.EvvorioTerminalFrontendLib
         public static string CURSOR_POS((int row, int col) pos) => $"\x1B[{pos.row};{pos.col}H";
         public const string CURSOR_HOME = "\x1B[H";
 
-        public const string RESET = "\x1Bc";
+        public const string RESET = "\u001Bc";
+
+        // Index: moves the cursor down one line, scrolling the screen up at the bottom
+        public const string MOVE_ONE_LINE_DOWN = "\u001BD";
 
         // Text Formatting / Attributes
         public const string BOLD_ON = "\x1B[1m";

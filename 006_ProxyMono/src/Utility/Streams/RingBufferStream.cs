@@ -524,6 +524,6 @@ namespace Proxy.Mono.Utility.Streams
         /// <summary>
         /// Created on first use, which is the constructor's first log call.
         /// </summary>
-        private InstanceLogger Log => instanceLogger ??= new InstanceLogger(global::Proxy.Mono.Utility.Debug.Log, this);
+        private InstanceLogger Log => instanceLogger ??= new InstanceLogger(global::Proxy.Debug.Log, this);
     }
 }

@@ -50,7 +50,7 @@ internal class LinuxImpersonation : ITerminalImpersonation, IDisposable {
     private static extern nint pam_strerror(nint pamh, int errnum);
 
     private string _currentPassword;
-    EvvorioLog.InstanceLogger instanceLogger;
+    InstanceLogger instanceLogger;
 
     public string User, Home = "", Shell = "";
     private string ResolvedUser = "";  // Store resolved username (with DOMAIN\ or domain\)
@@ -203,5 +203,5 @@ internal class LinuxImpersonation : ITerminalImpersonation, IDisposable {
 
     public void Dispose() { }
 
-    private EvvorioLog.InstanceLogger Log => instanceLogger ??= new EvvorioLog.InstanceLogger(Debug.Log, this);
+    private InstanceLogger Log => instanceLogger ??= new InstanceLogger(Debug.Log, this);
 }

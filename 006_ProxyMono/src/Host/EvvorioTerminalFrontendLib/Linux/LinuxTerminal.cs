@@ -222,6 +222,6 @@ internal class LinuxTerminal {
         return waitHandle;
     }
 
-    EvvorioLog.InstanceLogger instanceLogger;
-    private EvvorioLog.InstanceLogger Log => instanceLogger ??= new EvvorioLog.InstanceLogger(Debug.Log, this);
+    Utility.EvvorioLog.InstanceLogger instanceLogger;
+    private Utility.EvvorioLog.InstanceLogger Log => instanceLogger ??= new Utility.EvvorioLog.InstanceLogger(Debug.Log, this);
 }

@@ -23,6 +23,8 @@ internal sealed class PseudoConsole : IDisposable {
         return new PseudoConsole(masterFd, slaveFd, slaveName);
     }
     public void Dispose() {
+        close(slaveFd);
+        close(masterFd);
     }
 }
 
