@@ -11,6 +11,8 @@ using Proxy.Mono.Utility.EvvorioLog;
 using Proxy.Mono.Transport.EvvorioNetClient;
 using Proxy.Mono.Transport.EvvorioNetClient.Asf;
 using Proxy.Mono.Utility;
+using Proxy.Mono.Utility.EvvorioConfig;
+using Proxy.Mono.Utility.EvvorioPlatformInfo;
 using ErrorEventArgs = Proxy.Mono.Transport.EvvorioNetClient.ErrorEventArgs;
 
 namespace Proxy {
