@@ -149,10 +149,15 @@ namespace Tests
         [Fact]
         public void SystemLoginRunsTheShellAndItsOutputComesBack()
         {
-            using var session = new TerminalSession();
+            var session = new TerminalSession();
             session.Run("login system", "Now logged in as root. Default Shell is");
-            session.Send("echo shell-$((6*7)) $(id -u)\r");
-            session.WaitFor("shell-42 0");
+            session.Send("echo shell-$((6*7)) $(id -u) pid=$$\r");
+            string output = session.WaitFor("shell-42 0 pid=");
+            var shell = System.Diagnostics.Process.GetProcessById(int.Parse(Regex.Match(output, @"shell-42 0 pid=(\d+)").Groups[1].Value));
+
+            // Stopping the session ends the shell that runs in it.
+            session.Dispose();
+            Assert.True(shell.WaitForExit(5000));
         }
 
         [Fact]
@@ -171,6 +176,9 @@ namespace Tests
 
             session.Send("whoami | tr a-z A-Z; pwd\r");
             session.WaitFor(TerminalSession.TestUser.ToUpperInvariant() + "\r\n/home/" + TerminalSession.TestUser);
+            // Leaving the shell comes back to the prompt.
+            session.Send("exit\r");
+            session.Run("cls", "\u001bc");
         }
 
         [Fact]
