@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Threading.Tasks;
 using Proxy.Mono.Linux.DebugLogSettings;
 using Proxy.Mono.Utility;
 using Proxy.Mono.Utility.EvvorioConfig;
@@ -34,6 +35,20 @@ namespace Tests
             Assert.Equal("1", list[0]["x"]);
             Assert.Empty(list[1]);
             Assert.Null(missing);
+        }
+
+        [Fact]
+        public void ReloadWhileValuesAreSetLosesNone()
+        {
+            var config = new EvvorioConfigLinuxOnDisk("reload.config", dir);
+            config.SetValue("First", "1");
+            var reloading = Task.Run(() => { for (int i = 0; i < 300; i++) config.Reload(); });
+            for (int i = 0; !reloading.IsCompleted; i++)
+            {
+                config.SetValue("Key" + i, "v");
+                config.GetValue("Key" + i, out string value);
+                Assert.Equal("v", value);
+            }
         }
 
         [Fact]
@@ -151,6 +166,9 @@ namespace Tests
             Assert.Equal(new EvvorioPlatformInfoLinux().PlatformID, handler.PlatformID);
             Assert.Contains($"PRETTY_NAME=\"{handler.PlatformName}\"", File.ReadAllText("/etc/os-release"));
             Assert.DoesNotContain("127.0.0.1", handler.IPv4Address);
+
+            handler.GetConnectionNegotiatorEncryptionKeyLengths(out uint min, out uint max, out uint desired);
+            Assert.Equal((2048u, 2048u, 2048u), (min, max, desired));
         }
     }
 

@@ -250,7 +250,10 @@ namespace Proxy.Mono.Utility.EvvorioConfig
 
         public void Reload()
         {
-            Load(retries_);
+            lock (this)
+            {
+                Load(retries_);
+            }
         }
 
         void Load(int retries)
@@ -288,9 +291,9 @@ namespace Proxy.Mono.Utility.EvvorioConfig
                 return;
             }
 
-            // Cleared only after opening succeeds; a parse error after this leaves the values
-            // partly loaded.
-            stringValues.Clear();
+            // Read into a new store that replaces the values only when the whole file has
+            // loaded, so a parse error keeps the previous values.
+            var loaded = new Dictionary<string, string>();
 
             try
             {
@@ -305,10 +308,11 @@ namespace Proxy.Mono.Utility.EvvorioConfig
                     var value = keys[i]?.Attributes?["value"]?.InnerText;
                     if (key != null && value != null)
                     {
-                        // A duplicate key throws and stops loading the rest.
-                        stringValues.Add(key, value);
+                        // A duplicate key takes the later value.
+                        loaded[key] = value;
                     }
                 }
+                stringValues = loaded;
             }
             catch (Exception e)
             {

@@ -221,9 +221,9 @@ namespace Proxy.Mono.Utility.EvvorioPlatformInfo
 
         public void GetConnectionNegotiatorEncryptionKeyLengths(out uint Min, out uint Max, out uint Desired)
         {
-            Min = 1024;
+            Min = 2048;
             Max = 2048;
-            Desired = 1024;
+            Desired = 2048;
         }
 
         #region Client Uniqueness
