@@ -7,7 +7,7 @@ namespace Tests
 {
     public class LinuxUtilsTests
     {
-        const string PortFile = "/tmp/phd_server_port";
+        static readonly string PortFile = User.IsRoot ? "/run/com.brisarix/phd_server_port" : Path.Combine(Dirs.Home, ".local/share/com.brisarix/phd_server_port");
 
         [Fact]
         public void SharedPortIsWrittenReadAndCleared()
@@ -15,6 +15,8 @@ namespace Tests
             PortSharing.WriteSharedPort(51234);
             Assert.Equal(51234, PortSharing.ReadSharedPort());
             Assert.Equal(UnixFileMode.UserRead | UnixFileMode.UserWrite, File.GetUnixFileMode(PortFile));
+            // No other user can put a file of theirs in its place.
+            Assert.Equal(UnixFileMode.None, File.GetUnixFileMode(Path.GetDirectoryName(PortFile)) & (UnixFileMode.GroupWrite | UnixFileMode.OtherWrite));
 
             PortSharing.ClearSharedPort();
             Assert.False(File.Exists(PortFile));

@@ -79,7 +79,8 @@ public class Dirs
             startInfo.ArgumentList.Add(path);
             // Waits so the mode is set before the caller uses the folder; the chmod exit code is
             // not checked.
-            Process.Start(startInfo)?.WaitForExit();
+            using var chmod = Process.Start(startInfo);
+            chmod?.WaitForExit();
         }
     }
 }

@@ -5,13 +5,19 @@ namespace LinuxUtils
 {
     public class PortSharing
     {
-        private const string PortFilePath = "/tmp/phd_server_port";
+        /// <summary>
+        /// A folder of the server's own user that no other user can write: /run/com.brisarix for
+        /// root, ~/.local/share/com.brisarix for others.
+        /// </summary>
+        private static string PortFileFolder => User.IsRoot ? Path.Combine("/", "run", Dirs.AppName) : Path.Combine(Dirs.Home, ".local", "share", Dirs.AppName);
+        private static string PortFilePath => Path.Combine(PortFileFolder, "phd_server_port");
 
         /// <summary>
         /// Overwrites any earlier port; on Linux the file is then limited to owner read and write.
         /// </summary>
         public static void WriteSharedPort(int port)
         {
+            Dirs.MakeSureDirectoryExistsAndHasPermissions(PortFileFolder, "700");
             File.WriteAllText(PortFilePath, port.ToString());
             if (OperatingSystem.IsLinux())
             {
