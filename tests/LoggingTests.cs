@@ -61,7 +61,7 @@ namespace Tests
             LogManager.DebugFlags = 0;
             log.WriteInfo(Logger.LOGS_HOST_APP, "dropped by flag");
             log.WriteError(Logger.LOGS_HOST_APP, "flagged error kept");
-            log.WriteException(Logger.LOGS_HOST_APP, new InvalidOperationException("flagged exception kept"));
+            log.WriteException(Logger.LOGS_HOST_APP, new InvalidOperationException("flagged exception {kept}"));
             LogManager.DebugFlags = Logger.LOGS_HOST_APP;
             log.WriteInfo(Logger.LOGS_HOST_APP, "flag set kept");
 
@@ -69,7 +69,7 @@ namespace Tests
             Assert.DoesNotContain("dropped", text);
             Assert.Contains("warning kept", text);
             Assert.Contains("flagged error kept", text);
-            Assert.Contains("Message: flagged exception kept", text);
+            Assert.Contains("Message: flagged exception {kept}", text);
             Assert.Contains("flag set kept", text);
         }
 

@@ -52,6 +52,10 @@ namespace Proxy.Mono.Utility.EvvorioLog
     public static void Shutdown()
     {
       _logger.Shutdown();
+      // Forgotten, so a later Setup with the same parameters opens a file again.
+      _logDir = string.Empty;
+      _logBaseName = string.Empty;
+      _logLevel = LogLevel.None;
     }
 
     public static void Flush()
@@ -96,17 +100,17 @@ namespace Proxy.Mono.Utility.EvvorioLog
     public void WriteException(string module, int threadId, Exception ex)
     {
       var level = LogLevel.Error;
-      // The message text becomes part of the format and is later passed to string.Format with no
-      // arguments, so braces in it can make string.Format throw.
+      // The text goes in as an argument, so braces in the message or stack trace are written as
+      // they are.
       var format = $"[{threadId,4}]Exception - Message: {ex.Message}, HResult: 0x{ex.HResult:X}, StackTrace:\r{ex.StackTrace ?? string.Empty}";
-      WriteLog(level, format);
+      WriteLog(level, "{0}", format);
 
       // Only one level of inner exception is logged.
       if (ex.InnerException is Exception innerEx)
       {
         level = LogLevel.Error;
         format = $"Inner Exception - Message: {innerEx?.Message ?? "Null inner exception"}, HResult: 0x{innerEx?.HResult ?? -1:X}, StackTrace:\r{innerEx?.StackTrace ?? string.Empty}";
-        WriteLog(level, format);
+        WriteLog(level, "{0}", format);
       }
     }
 
