@@ -144,6 +144,11 @@ namespace Tests
             ring.CancelCurrentOperations();
             await write;
             Assert.Equal(2, ring.Length);
+
+            // A write waiting on a full ring ends when its token is cancelled.
+            ring.ResetCancel();
+            using var token = new CancellationTokenSource(50);
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => ring.WriteAsync(new byte[] { 3 }, 0, 1, token.Token).WaitAsync(TimeSpan.FromSeconds(10)));
         }
 
         [Fact]
@@ -166,6 +171,10 @@ namespace Tests
 
             var soon = Task.Delay(20).ContinueWith(_ => 7);
             Assert.Equal(7, await soon.TimeoutAfter(TimeSpan.FromSeconds(10)));
+
+            // A task that faults in time passes its own exception on.
+            var failing = Task.Delay(20).ContinueWith<int>(_ => throw new InvalidOperationException());
+            await Assert.ThrowsAsync<InvalidOperationException>(() => failing.TimeoutAfter(TimeSpan.FromSeconds(10)));
         }
 
         [Fact]

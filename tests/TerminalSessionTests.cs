@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
@@ -151,13 +152,14 @@ namespace Tests
         {
             var session = new TerminalSession();
             session.Run("login system", "Now logged in as root. Default Shell is");
-            session.Send("echo shell-$((6*7)) $(id -u) pid=$$\r");
-            string output = session.WaitFor("shell-42 0 pid=");
-            var shell = System.Diagnostics.Process.GetProcessById(int.Parse(Regex.Match(output, @"shell-42 0 pid=(\d+)").Groups[1].Value));
+            session.Send("echo pid=$$ on $(tty) shell-$((6*7)) $(id -u)\r");
+            var match = Regex.Match(session.WaitFor("shell-42 0"), @"pid=(\d+) on (\S+) shell-42 0");
+            var shell = System.Diagnostics.Process.GetProcessById(int.Parse(match.Groups[1].Value));
 
-            // Stopping the session ends the shell that runs in it.
+            // Stopping the session ends the shell that runs in it and closes its terminal here.
             session.Dispose();
             Assert.True(shell.WaitForExit(5000));
+            Assert.True(SpinWait.SpinUntil(() => !Directory.GetFiles("/proc/self/fd").Any(fd => new FileInfo(fd).LinkTarget == match.Groups[2].Value), 5000));
         }
 
         [Fact]

@@ -156,6 +156,8 @@ namespace Proxy.Mono.Utility.Streams
             var flushTask = bufferIsEmptyEventAsync.WaitAsync().Attach(cancellationToken);
             var completedTask = await Task.WhenAny(flushTask, cancellationEventAsync.WaitAsync());
             if (completedTask == flushTask) {
+                // Token cancellation surfaces here as TaskCanceledException.
+                await flushTask;
                 Log.WriteDebug(VerbosityLevel.HIGH, "FlushAsync finished ( currentSize={0} )", currentSize);
             }
             else {
@@ -368,6 +370,8 @@ namespace Proxy.Mono.Utility.Streams
                                 Log.WriteInfo("Write cancelled ( bytesLeft={0} )", total_bytes_left);
                                 return;
                             }
+                            // Token cancellation surfaces here as TaskCanceledException.
+                            await writeTask;
                         }
                         finally {
                             // Reset after each wake so the next full-buffer wait blocks until a
@@ -443,6 +447,12 @@ namespace Proxy.Mono.Utility.Streams
 
             // keep track of the bytes in the buffer
             currentSize -= p0;
+
+            // Data left over wakes the next waiting reader, whose wakeup this read may have taken.
+            if (currentSize > 0) {
+                dataWrittenEvent.Set();
+                dataWrittenEventAsync.Set();
+            }
 
             // An empty ring releases Flush and FlushAsync.
             if (currentSize == 0) {

@@ -197,7 +197,8 @@ namespace Proxy.Mono.Utility.Threading {
         internal static void MarshalTaskResults<TResult>(Task source, TaskCompletionSource<TResult> proxy) {
             switch (source.Status) {
                 case TaskStatus.Faulted:
-                    proxy.TrySetException(source.Exception);
+                    // InnerExceptions unwraps the AggregateException, as in AsApm.
+                    proxy.TrySetException(source.Exception.InnerExceptions);
                     break;
 
                 case TaskStatus.Canceled:
@@ -223,7 +224,7 @@ namespace Proxy.Mono.Utility.Threading {
         internal static void MarshalTaskResultsToBoolean(Task source, TaskCompletionSource<bool> proxy) {
             switch (source.Status) {
                 case TaskStatus.Faulted:
-                    proxy.TrySetException(source.Exception);
+                    proxy.TrySetException(source.Exception.InnerExceptions);
                     break;
 
                 case TaskStatus.Canceled:

@@ -135,9 +135,12 @@ internal class LinuxImpersonation : ITerminalImpersonation, IDisposable {
 
         // End PAM transaction
         pam_end(pamh, result);
+        // The conversation delegate must outlive every native call that can reach it.
+        GC.KeepAlive(conv.conv);
 
+        // The handle is freed by pam_end, so the error text is looked up without it.
         if (result != PAM_SUCCESS) {
-            throw new Exception($"pam_authenticate returned error code {result} - {GetPamErrorString(pamh, result)}");
+            throw new Exception($"pam_authenticate returned error code {result} - {GetPamErrorString(IntPtr.Zero, result)}");
         }
         return true;
     }

@@ -24,8 +24,8 @@ internal class LinuxTerminal {
         ProcMgr.AddProcess(process);
 
         // Create a cancellation token source for coordinating termination
-        var cancellationTokenSource = new CancellationTokenSource();
-        cancellationToken.Register(() => cancellationTokenSource.Cancel());
+        using var cancellationTokenSource = new CancellationTokenSource();
+        using var cancellationRegistration = cancellationToken.Register(() => cancellationTokenSource.Cancel());
 
         // Copy from child process (pseudoConsole -> pipe)
         var pipeToOutputTask = Task.Run(async () => {
@@ -56,6 +56,8 @@ internal class LinuxTerminal {
         } catch (TaskCanceledException) { }
 
         cancellationTokenSource.Cancel();
+        // The copies end on the cancellation; the pseudo console is closed only after them
+        await Task.WhenAll(pipeToOutputTask, pipeToInputTask);
 
         // Ensure process is terminated and wait for cleanup
         if (!process.DotNetProcess.HasExited) {
@@ -200,8 +202,10 @@ internal class LinuxTerminal {
                         // Check for EINTR (interrupted by signal)
                         if (Marshal.GetLastPInvokeError() == LibC.EINTR)
                             continue; // Retry without incrementing totalWritten
-                        else
-                            break; // Other error, exit inner loop
+                        else {
+                            Log.WriteError("CopyInputToFd write error: {0}", Marshal.GetLastPInvokeError());
+                            return; // Other error, stop copying
+                        }
                     } else
                         totalWritten += written;
                 }
