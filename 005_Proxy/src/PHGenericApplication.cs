@@ -203,25 +203,26 @@ namespace Proxy.Mono.Host {
                 if (waitRequired)
                 {
                     // This is false once the output thread has reached STOPPED, or if it has not
-                    // reached DATAFLOW within 10 s. Stop still returns true here, so the caller
-                    // raises ApplicationDisconnected.
+                    // reached DATAFLOW within 10 s. Stop then skips OnStop and the wait, and still
+                    // closes the connection and tells the host below.
                     if (!WaitForDataflowToStart(wait_for_data_flow_to_start_ms))
                     {
                         Log.WriteInfo(Logger.LOGS_HOST_APP, "Stop Data thread already stopped.");
-                        return true;
-                    }
-
-                    // This runs before the wait for dataThreadStopped, giving a derived class the
-                    // chance to make WriteOutputData return. Stop then waits up to 30 s.
-                    OnStop();
-
-                    if (dataThreadStopped.WaitOne(wait_capturing_to_stop_ms))
-                    {
-                        Log.WriteInfo(Logger.LOGS_HOST_APP, "Stop Data thread successfuly stopped.");
                     }
                     else
                     {
-                        Log.WriteError(Logger.LOGS_HOST_APP, "Stop Data thread failed to stop.");
+                        // This runs before the wait for dataThreadStopped, giving a derived class
+                        // the chance to make WriteOutputData return. Stop then waits up to 30 s.
+                        OnStop();
+
+                        if (dataThreadStopped.WaitOne(wait_capturing_to_stop_ms))
+                        {
+                            Log.WriteInfo(Logger.LOGS_HOST_APP, "Stop Data thread successfuly stopped.");
+                        }
+                        else
+                        {
+                            Log.WriteError(Logger.LOGS_HOST_APP, "Stop Data thread failed to stop.");
+                        }
                     }
                 }
 
