@@ -56,7 +56,7 @@ namespace Proxy.Mono.Host {
         {
             if (!disposed)
             {
-                Log.WriteInfo(32768ul, "GenericApplication[{0}] Disposed via {1}", this, disposing ? "Dispose" : "finalizer");
+                Log.WriteInfo(Logger.LOGS_HOST_APP, "GenericApplication[{0}] Disposed via {1}", this, disposing ? "Dispose" : "finalizer");
 
 
                 disposed = true;

@@ -101,9 +101,9 @@ namespace Proxy.Mono.Utility.EvvorioPlatformInfo
                 // Major 10 gives 0xE000 | Minor; otherwise 0xE100 + 16*(Major-11) + min(Minor,15),
                 // e.g. 12.3 gives 0xE113. Majors below 10 subtract from the base.
                 if (PlatformVersion.Major == 10)
-                    return (UInt16)((57344) | PlatformVersion.Minor); // 0xE000 mask is out of reserved error reports
+                    return (UInt16)(0xE000 | PlatformVersion.Minor); // 0xE000 mask is out of reserved error reports
                 else
-                    return (UInt16)(57344 + 256 + 16 * (PlatformVersion.Major - 11) + Math.Min(PlatformVersion.Minor, 15));
+                    return (UInt16)(0xE100 + 16 * (PlatformVersion.Major - 11) + Math.Min(PlatformVersion.Minor, 15));
             }
         }
 
@@ -196,7 +196,7 @@ namespace Proxy.Mono.Utility.EvvorioPlatformInfo
                             if (ip.Address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork)
                             {
                                 // we don't consider loopback as a valid ip connection
-                                if (!(ip.Address.Equals(new IPAddress(new byte[] { 127, 0, 0, 1 })) ))
+                                if (!ip.Address.Equals(IPAddress.Loopback))
                                 {
                                     ipAddress = ip.Address.ToString();
                                     break;

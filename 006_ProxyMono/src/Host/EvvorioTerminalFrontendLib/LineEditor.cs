@@ -197,8 +197,8 @@ namespace Proxy.Mono.Host.EvvorioTerminalFrontendLib
                         return new Result(Result.ResultType.SendToTerminal, str);
                     }
                     break;
-                case '\x1b':
-                    CurrentVT100Sequence = "\x1b";
+                case VT100.ESC_CHR:
+                    CurrentVT100Sequence = VT100.ESC_STR;
                     ReadinVT100Sequence = true;
                     break;
                 default:
