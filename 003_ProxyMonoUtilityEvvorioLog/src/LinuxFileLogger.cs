@@ -99,18 +99,16 @@ namespace Proxy.Mono.Utility.EvvorioLog
 
     public void WriteException(string module, int threadId, Exception ex)
     {
-      var level = LogLevel.Error;
       // The text goes in as an argument, so braces in the message or stack trace are written as
       // they are.
-      var format = $"[{threadId,4}]Exception - Message: {ex.Message}, HResult: 0x{ex.HResult:X}, StackTrace:\r{ex.StackTrace ?? string.Empty}";
-      WriteLog(level, "{0}", format);
+      var text = $"[{threadId,4}]Exception - Message: {ex.Message}, HResult: 0x{ex.HResult:X}, StackTrace:\r{ex.StackTrace ?? string.Empty}";
+      WriteLog(LogLevel.Error, "{0}", text);
 
       // Only one level of inner exception is logged.
       if (ex.InnerException is Exception innerEx)
       {
-        level = LogLevel.Error;
-        format = $"Inner Exception - Message: {innerEx?.Message ?? "Null inner exception"}, HResult: 0x{innerEx?.HResult ?? -1:X}, StackTrace:\r{innerEx?.StackTrace ?? string.Empty}";
-        WriteLog(level, "{0}", format);
+        text = $"Inner Exception - Message: {innerEx.Message}, HResult: 0x{innerEx.HResult:X}, StackTrace:\r{innerEx.StackTrace ?? string.Empty}";
+        WriteLog(LogLevel.Error, "{0}", text);
       }
     }
 
@@ -131,7 +129,7 @@ namespace Proxy.Mono.Utility.EvvorioLog
         var logLine = string.Format(format, arguments);
         // Passing "%s" keeps any percent signs in the message from being read as printf
         // directives.
-        NativeInterop.syslog((int)NativeInterop.LOG_ERR, "%s", logLine);
+        NativeInterop.syslog(NativeInterop.LOG_ERR, "%s", logLine);
       }
       catch
       {

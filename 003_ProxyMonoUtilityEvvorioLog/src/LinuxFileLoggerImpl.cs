@@ -158,10 +158,9 @@ namespace Proxy.Mono.Utility.EvvorioLog
         if (_currentFileWriter != null)
         {
           var now = DateTime.Now;
-          int ms = now.Millisecond;
           // Gives the day of month only, and milliseconds padded to four digits, for example
           // 05~14:03:09-0042.
-          string timestamp = $"{now.Day:D2}~{now.Hour:D2}:{now.Minute:D2}:{now.Second:D2}-{ms:D4}";
+          string timestamp = $"{now.Day:D2}~{now.Hour:D2}:{now.Minute:D2}:{now.Second:D2}-{now.Millisecond:D4}";
           // Lines stay buffered until the flusher, Flush or Shutdown writes them out.
           _currentFileWriter.WriteLine($"{timestamp} {moduleName}\t{logLine}");
         }
@@ -347,14 +346,14 @@ namespace Proxy.Mono.Utility.EvvorioLog
     {
       switch (level)
       {
-        case LogLevel.Debug: return (int)NativeInterop.LOG_DEBUG;
-        case LogLevel.Info: return (int)NativeInterop.LOG_INFO;
-        case LogLevel.Warning: return (int)NativeInterop.LOG_WARNING;
-        case LogLevel.Error: return (int)NativeInterop.LOG_ERR;
+        case LogLevel.Debug: return NativeInterop.LOG_DEBUG;
+        case LogLevel.Info: return NativeInterop.LOG_INFO;
+        case LogLevel.Warning: return NativeInterop.LOG_WARNING;
+        case LogLevel.Error: return NativeInterop.LOG_ERR;
         // Never reached from LogLine with a real level set, because None filters out every line
         // there.
-        case LogLevel.None: return (int)NativeInterop.LOG_EMERG;
-        default: return (int)NativeInterop.LOG_ERR;
+        case LogLevel.None: return NativeInterop.LOG_EMERG;
+        default: return NativeInterop.LOG_ERR;
       }
     }
   }

@@ -65,9 +65,8 @@ namespace Proxy.Mono.Common.TerminalDataStream
 		public static TerminalPacketDataText Deserialize(byte[] buffer, int offset, int length)
 		{
 			var text = Encoding.UTF8.GetString(buffer, offset, length);
-			var result = new TerminalPacketDataText(text);
 
-			return result;
+			return new TerminalPacketDataText(text);
 		}
 
 	}

@@ -17,7 +17,7 @@ internal sealed class PseudoConsole : IDisposable {
     }
 
     internal static PseudoConsole Create(UInt16 width, UInt16 height, LinuxImpersonation imp) {
-        int result = CreatePtyPair(out var masterFd, out var slaveFd, out var slaveName, height, width, imp!.Uid, imp.Gid);
+        int result = CreatePtyPair(out var masterFd, out var slaveFd, out var slaveName, height, width, imp.Uid, imp.Gid);
         if (result != 0)
             throw new InvalidOperationException("Could not create pseudo console. Error Code " + result.ToString());
         return new PseudoConsole(masterFd, slaveFd, slaveName);
