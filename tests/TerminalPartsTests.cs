@@ -27,7 +27,7 @@ namespace Tests
 
             var (_, delete) = CsiParser.Parse("\u001b[3~");
             Assert.True(CsiCommand.CursorDelPattern.Matches(delete));
-            Assert.False(CsiCommand.CursorDelPattern.Matches(CsiParser.Parse("\u001b[2~").wikiPattern));
+            Assert.False(CsiCommand.CursorDelPattern.Matches(CsiParser.Parse("\u001b[2~").command));
 
             var (_, showCursor) = CsiParser.Parse("\u001b[?25h");
             Assert.Equal('?', showCursor.GetParamSymbol(0));

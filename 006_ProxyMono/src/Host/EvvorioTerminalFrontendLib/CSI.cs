@@ -145,60 +145,60 @@ namespace Proxy.Mono.Host.EvvorioTerminalFrontendLib
 
         #region Special Patterns
         public static CsiCommand CursorPosPattern = CsiCommand.Construct(
-                (char)0x52, // R
+                'R',
                 Entity.EmptyNumEntity,
                 Entity.EmptyNumEntity
             );
 
         public static CsiCommand CursorLeftPattern = CsiCommand.Construct(
-                (char)0x44, // D
+                'D',
                 Entity.EmptyNumEntity
             );
 
         public static CsiCommand CursorRightPattern = CsiCommand.Construct(
-                (char)0x43, // C
+                'C',
                 Entity.EmptyNumEntity
             );
 
         public static CsiCommand CursorDelPattern = CsiCommand.Construct(
-                (char)0x7E, // ~
+                '~',
                 Entity.NewNum(3)
             );
 
         public static CsiCommand CursorHomePattern = CsiCommand.Construct(
-                (char)0x48, // H
+                'H',
                 Entity.NewNum(0)
             );
 
         public static CsiCommand CursorEndPattern = CsiCommand.Construct(
-                (char)0x46, // F
+                'F',
                 Entity.NewNum(0)
             );
 
         public static CsiCommand CtrlLeftPattern = CsiCommand.Construct(
-                (char)0x44, // D
+                'D',
                 Entity.NewNum(1),
                 Entity.NewNum(5)
             );
 
         public static CsiCommand CtrlRightPattern = CsiCommand.Construct(
-                (char)0x43, // C
+                'C',
                 Entity.NewNum(1),
                 Entity.NewNum(5)
             );
 
         public static CsiCommand CursorUpPattern = CsiCommand.Construct(
-                (char)0x41, // A
+                'A',
                 Entity.NewNum(0)
             );
 
         public static CsiCommand CursorDownPattern = CsiCommand.Construct(
-                (char)0x42, // B
+                'B',
                 Entity.NewNum(0)
             );
 
         public static CsiCommand ClearWholeLine = CsiCommand.Construct(
-                (char)0x4B, // K
+                'K',
                 Entity.NewNum(2)
             );
         #endregion
@@ -281,7 +281,7 @@ namespace Proxy.Mono.Host.EvvorioTerminalFrontendLib
 
     static class CsiParser
     {
-        public static (CsiResult result, CsiCommand? wikiPattern) Parse(string sequence)
+        public static (CsiResult result, CsiCommand? command) Parse(string sequence)
         {
             // check for empty sequence
             if (string.IsNullOrEmpty(sequence))

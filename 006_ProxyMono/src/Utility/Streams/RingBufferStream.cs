@@ -404,10 +404,10 @@ namespace Proxy.Mono.Utility.Streams
             // Example: capacity 8, rpos 6, currentSize 5, count 10. count becomes 5; the first
             // block copies ring[6..7] and rpos wraps to 0. The second copies ring[0..2] and rpos
             // ends at 3.
-            int p0;
+            int bytesReadTotal;
 
             // set return value to the no. of bytes that will actually be read
-            p0 = 0;
+            bytesReadTotal = 0;
 
             // constrain the no. of bytes to those currently available
             count = System.Math.Min(count, currentSize);
@@ -416,25 +416,25 @@ namespace Proxy.Mono.Utility.Streams
             count = System.Math.Min(count, buffer.Length - offset);
 
             // read as first block
-            int p1 = ringCapacity - rpos;
+            int firstBlockSize = ringCapacity - rpos;
             // The first block stops at the end of the ring; the remainder comes from the start.
-            p1 = System.Math.Min(p1, count);
+            firstBlockSize = System.Math.Min(firstBlockSize, count);
 
-            System.Buffer.BlockCopy(ring, rpos, buffer, offset, p1);
+            System.Buffer.BlockCopy(ring, rpos, buffer, offset, firstBlockSize);
 
-            rpos += p1;
-            p0 = p1;
+            rpos += firstBlockSize;
+            bytesReadTotal = firstBlockSize;
             // Wraps to 0 when the first block ends exactly at the end of the ring.
             rpos %= ringCapacity;
 
 
             // read as second block
-            int p2 = count - p1;
-            if (p2 > 0) {
+            int secondBlockSize = count - firstBlockSize;
+            if (secondBlockSize > 0) {
                 rpos = 0;
-                System.Buffer.BlockCopy(ring, rpos, buffer, offset + p1, p2);
-                rpos += p2;
-                p0 += p2;
+                System.Buffer.BlockCopy(ring, rpos, buffer, offset + firstBlockSize, secondBlockSize);
+                rpos += secondBlockSize;
+                bytesReadTotal += secondBlockSize;
             }
 
             // signal that new data can be written into the buffer
@@ -446,7 +446,7 @@ namespace Proxy.Mono.Utility.Streams
             }
 
             // keep track of the bytes in the buffer
-            currentSize -= p0;
+            currentSize -= bytesReadTotal;
 
             // Data left over wakes the next waiting reader, whose wakeup this read may have taken.
             if (currentSize > 0) {
@@ -461,8 +461,8 @@ namespace Proxy.Mono.Utility.Streams
             }
 
             // keep track of the read position
-            streamReadPosition += p0;
-            return p0;
+            streamReadPosition += bytesReadTotal;
+            return bytesReadTotal;
         }
 
         /// <summary>
