@@ -1,5 +1,0 @@
-using Proxy.Mono.Utility;
-
-namespace Proxy.Mono.Host.EvvorioTerminalFrontendLib
-{
-}
