@@ -21,13 +21,17 @@ if (File.Exists(logSettings))
 LinuxFileLogger.Setup(Dirs.LogsDirectory, "TerminalHost", LogManager.LogLevel);
 
 // The console is used through its file descriptors and stty only: .NET's Console would edit
-// lines itself and switch the arrow keys to application mode.
+// lines itself and switch the arrow keys to application mode. `dotnet run` leaves them in it, so
+// the cursor keys and keypad are put back in normal mode (ESC [ ? 1 l, ESC >).
 bool isTerminal = !Console.IsInputRedirected && !Console.IsOutputRedirected;
 string savedMode = isTerminal ? Stty("-g").Trim() : "";
 string[] size = isTerminal ? Stty("size").Split(' ') : new[] { "24", "80" };
+var stdout = new FileStream(new SafeFileHandle(1, false), FileAccess.Write, 1);
 if (isTerminal)
 {
     Stty("raw", "-echo");
+    stdout.Write("\x1b[?1l\x1b>"u8);
+    stdout.Flush();
 }
 
 var terminal = new DOTNETTerminalFrontend();
@@ -35,7 +39,6 @@ try
 {
     terminal.Start(0, int.Parse(size[1]), int.Parse(size[0]), true);
 
-    var stdout = new FileStream(new SafeFileHandle(1, false), FileAccess.Write, 1);
     var output = Task.Run(() =>
     {
         var buffer = new byte[4096];
